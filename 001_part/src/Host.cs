@@ -64,7 +64,6 @@ class Host {
         WebView2 view = new WebView2();
         view.Dock = DockStyle.Fill;
         form.Controls.Add(view);
-        form.Show();
 
         string cdpArgs = "";
         if (cdpPort != "") cdpArgs = " --remote-debugging-port=" + cdpPort + " --remote-allow-origins=* --window-position=200,110 --window-size=1180,820 --no-first-run --no-default-browser-check";
@@ -90,6 +89,7 @@ class Host {
         form.FormClosed += delegate {
         };
 
+        form.Show();
         Application.Run(form);
         // The server is killed only if this launcher started it; a server already running before
         // launch is left alone. Kill errors such as access denied or a race with exit are
