@@ -5,7 +5,6 @@ using System;
 using System.Net;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace Microsoft.Web.WebView2.Core {
     public class CoreWebView2EnvironmentOptions {
