@@ -38,9 +38,9 @@ def close(title):  # what a window manager's close button sends
         w.send_event(event.ClientMessage(window=w, client_type=xd.intern_atom("WM_PROTOCOLS"), data=(32, msg)))
     xd.flush()
 
-def answers(port):
+def answers(port, path=""):
     try:
-        return urllib.request.build_opener(urllib.request.ProxyHandler({})).open("http://127.0.0.1:%d/" % port, timeout=2).status == 200
+        return urllib.request.build_opener(urllib.request.ProxyHandler({})).open("http://127.0.0.1:%d/%s" % (port, path), timeout=2).status == 200
     except OSError:
         return False
 
@@ -70,6 +70,8 @@ def J2_starts_and_stops_its_own_server():
     app = launcher(port, "GP J2 window")
     assert until(lambda: windows("^GP J2 window$")), "no window"
     assert answers(port), "server not started"
+    # about 64 KB of request lines on the server's output, more than a pipe holds unread
+    for n in range(2500): assert answers(port, "api/songs/%06d/cover.jpg" % n), "server stuck after %d requests" % n
     close("^GP J2 window$")
     assert app.wait(30) == 0
     assert until(lambda: not answers(port), 10), "server still running"

@@ -44,6 +44,8 @@ class Host {
         if (local && serv != "" && File.Exists(serv)) {
             if (!Alive(url)) {
                 svc = Process.Start(new ProcessStartInfo(serv) { Arguments = servArgs, WorkingDirectory = Path.GetDirectoryName(serv), UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, RedirectStandardOutput = true, RedirectStandardError = true });
+                // 输出得一直读走，管道满了服务就卡住
+                svc.BeginOutputReadLine(); svc.BeginErrorReadLine();
                 // Polls up to 120 times 250 ms apart, about 30 s plus each probe's 1.2 s timeout,
                 // then opens the window even if the server never answered.
                 for (int i = 0; i < 120 && !Alive(url); i++) Thread.Sleep(250);
