@@ -88,8 +88,6 @@ class Host {
                 MessageBox.Show("界面组件初始化失败：\r\n" + ex.Message + "\r\n\r\n可以先用浏览器打开 " + url, title);
             }
         };
-        form.FormClosed += delegate {
-        };
 
         form.Show();
         Application.Run(form);
